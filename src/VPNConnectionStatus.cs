@@ -1,0 +1,10 @@
+namespace drarotix.app
+{
+    public enum VPNConnectionStatus
+    {
+        Unknow,
+        Connecting,
+        Connected,
+        Disconnected
+    }
+}

@@ -1,0 +1,9 @@
+namespace drarotix.app
+{
+    public enum VPNSTAT
+    {
+        Disconnected,
+        Connected,
+        Connecting
+    }
+}
