@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace drarotix.app.Utils.Net
 {
-    public static class GetAllConnections
+    public static partial class GetAllConnections
     {
         [DllImport("iphlpapi.dll", SetLastError = true)]
         private static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int dwOutBufLen, bool sort,
