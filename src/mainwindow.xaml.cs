@@ -63,6 +63,7 @@ namespace drarotix.app
             this.webView.CoreWebView2InitializationCompleted += this.WebView_CoreWebView2InitializationCompleted;
             this.webView.WebMessageReceived += this.WebView_WebMessageReceived;
             this.webView.NavigationCompleted += this.WebView_NavigationCompleted;
+            this.webView.NavigationStarting += this.WebView_NavigationStarting;
 
             var env = await CoreWebView2Environment.CreateAsync(null, webviewDataDir, null);
             await this.webView.EnsureCoreWebView2Async(env);
@@ -251,7 +252,7 @@ namespace drarotix.app
 
             if (baseKey != null)
             {
-                var regKey = baseKey.OpenSubKey(this.app.RegistryKey);
+                var regKey = baseKey.OpenSubKey(this.app.RegistryKey, true);
 
                 if (regKey != null)
                 {
@@ -407,7 +408,7 @@ namespace drarotix.app
 
                     if (this.app.VPNMgr.Status == VPNConnectionStatus.Connected)
                     {
-                        this.UpdateViewStatus(true);
+                        this.Dispatcher.InvokeAsync(() => this.UpdateViewStatus(true));
                         this.app.VPNMgr.AddRouters();
                         this.connecting = false;
 
@@ -432,7 +433,7 @@ namespace drarotix.app
                 this.app.VPNMgr.Reconnect = false;
                 QoeManager.Instance.Stop();
           
-                this.UpdateViewStatus(false);
+                this.Dispatcher.InvokeAsync(() => this.UpdateViewStatus(false));
             });
         }
 
