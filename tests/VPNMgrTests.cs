@@ -117,15 +117,17 @@ namespace drarotix.app.Tests
         }
 
         [Fact]
-        public void SetRulesAndRoutes_ReachTheService()
+        public void SetRulesAndRoutes_ReachTheService_ARepeatWithinASecondIsIgnored()
         {
             const string rules = "{\"action\":\"setrules\",\"rules\":{\"version\":\"1\",\"rules\":[]}}";
             mgr.SetRules(rules);
+            mgr.SetRules("{}");
             WaitFor(() => service.Rules == rules);
             mgr.AddRouters();
             WaitFor(() => service.RoutesAdded);
             mgr.FlushRouters();
             WaitFor(() => !service.RoutesAdded);
+            Assert.Equal(rules, service.Rules);
         }
 
         [Fact]
