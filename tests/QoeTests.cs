@@ -74,16 +74,6 @@ namespace drarotix.app.Tests
             api.PointApiClient("BaseURL", "/v1");
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < 30, "timed out");
-                Thread.Sleep(200);
-            }
-        }
-
         [Fact]
         public void GetAllTcpConnections_ListsAnOpenLoopbackConnection()
         {
@@ -95,7 +85,7 @@ namespace drarotix.app.Tests
             {
                 int clientPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
                 GetAllConnections.MIB_TCPROW_OWNER_PID row = default;
-                WaitFor(() => (row = GetAllConnections.GetAllTcpConnections().FirstOrDefault(r => r.LocalPort == clientPort && r.RemotePort == serverPort)).state != 0);
+                VPNMgrTests.WaitFor(() => (row = GetAllConnections.GetAllTcpConnections().FirstOrDefault(r => r.LocalPort == clientPort && r.RemotePort == serverPort)).state != 0);
                 Assert.Equal(IPAddress.Loopback, row.LocalAddress);
                 Assert.Equal(IPAddress.Loopback, row.RemoteAddress);
                 Assert.Equal(5u, row.state);
@@ -114,7 +104,7 @@ namespace drarotix.app.Tests
             {
                 var user = new UserInfo { Session = "session-1", UserName = "alice" };
                 QoeManager.Instance.Start(user, "127.0.0.1", 443, "hub");
-                WaitFor(() => { lock (api.Requests) return api.Requests.Any(r => r.Path == "/api/v1/dock/network/user_qoes"); });
+                VPNMgrTests.WaitFor(() => { lock (api.Requests) return api.Requests.Any(r => r.Path == "/api/v1/dock/network/user_qoes"); });
                 QoeManager.Instance.Stop();
             }
             app.Stop();

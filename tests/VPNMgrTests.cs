@@ -37,12 +37,12 @@ namespace drarotix.app.Tests
             Thread.Sleep(1100);
         }
 
-        private static void WaitFor(Func<bool> condition)
+        internal static void WaitFor(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed.TotalSeconds < 15, "timed out");
+                Assert.True(watch.Elapsed.TotalSeconds < 30, "timed out");
                 Thread.Sleep(100);
             }
         }
@@ -51,6 +51,7 @@ namespace drarotix.app.Tests
         {
             mgr.Register("127.0.0.1", (uint)((IPEndPoint)vpnServer.LocalEndpoint).Port, "hub", "user", "secret");
             mgr.Connect();
+            WaitFor(vpnServer.Pending);
             var peer = vpnServer.AcceptTcpClient();
             WaitFor(() => mgr.Status == VPNConnectionStatus.Connected);
             return peer;
@@ -103,6 +104,7 @@ namespace drarotix.app.Tests
             mgr.FlushRouters();
             mgr.Reconnect = true;
             Connect(vpnServer).Close();
+            WaitFor(vpnServer.Pending);
             using (vpnServer.AcceptTcpClient())
             {
                 WaitFor(() => mgr.Status == VPNConnectionStatus.Connected && service.RoutesAdded);
