@@ -95,6 +95,35 @@ namespace drarotix.app.Tests
         }
 
         [Fact]
+        public void Netstat_WritesARowForAConnectionOffLoopback()
+        {
+            var server = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            server.Start();
+            int serverPort = ((IPEndPoint)server.LocalEndpoint).Port;
+            var output = new StringWriter();
+            var console = Console.Out;
+            using (new TcpClient("127.0.0.2", serverPort))
+            using (server.AcceptTcpClient())
+            {
+                Console.SetOut(output);
+                try
+                {
+                    VPNMgrTests.WaitFor(() =>
+                    {
+                        SimpleDPI.Netstat();
+                        return output.ToString().Split('\n').Select(l => l.Split(new[] { ' ', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                            .Any(f => f.Length == 5 && f[0] == "TCP" && f[2] == $"127.0.0.2:{serverPort}" && f[3] == "5" && f[4] == Process.GetCurrentProcess().Id.ToString());
+                    });
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+            }
+            server.Stop();
+        }
+
+        [Fact]
         public void QoeManager_ReportsTheApplicationsItReaches()
         {
             api.Reply = (path, token) => path.EndsWith("/user_qoes/config") ? ConfigReply : path.EndsWith("/user_qoes") ? "{}" : null;

@@ -1,3 +1,5 @@
+using System;
+
 namespace drarotix.app.Utils.Net
 {
     public class SimpleDPI
@@ -17,6 +19,7 @@ namespace drarotix.app.Utils.Net
                 var la = $"{t.LocalAddress}:{t.LocalPort}";
                 var ra = $"{t.RemoteAddress}:{t.RemotePort}";
                 var row = string.Format("{0, -7}{1, -23}{2, -23}{3, -16}{4}", "TCP", la, ra, t.state, t.PID);
+                Console.WriteLine(row);
             }
 
             foreach (var t in udps)
@@ -27,6 +30,7 @@ namespace drarotix.app.Utils.Net
 
                 var la = $"{t.LocalAddress}:{t.LocalPort}";
                 var row = string.Format("{0, -7}{1, -23}{2, -23}{3, -16}{4}", "UDP", la, "-", "-", t.PID);
+                Console.WriteLine(row);
             }
         }
     }
