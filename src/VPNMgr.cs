@@ -146,7 +146,7 @@ namespace drarotix.app
 
                     if (task != null)
                     {
-                        task.Start();
+                        new Thread(task.RunSynchronously).Start();
                         task.Wait();
                     }
                 }
