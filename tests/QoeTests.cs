@@ -131,6 +131,7 @@ namespace drarotix.app.Tests
             app.Start();
             using (new TcpClient("127.0.0.2", ((IPEndPoint)app.LocalEndpoint).Port))
             {
+                VPNMgrTests.WaitFor(() => GetAllConnections.GetAllTcpConnections().Any(r => r.RemoteAddress.Equals(IPAddress.Parse("127.0.0.2")) && r.RemotePort == ((IPEndPoint)app.LocalEndpoint).Port));
                 var user = new UserInfo { Session = "session-1", UserName = "alice" };
                 QoeManager.Instance.Start(user, "127.0.0.1", 443, "hub");
                 VPNMgrTests.WaitFor(() => { lock (api.Requests) return api.Requests.Any(r => r.Path == "/api/v1/dock/network/user_qoes"); });
