@@ -23,7 +23,7 @@ namespace drarotix.app
         UserInfo userInfo = new UserInfo();
         public DeviceInfo devInfo = new DeviceInfo();
         Icon appIcon = drarotix.app.Properties.Resources.fast_logo_icon;
-        ImageSource windowIcon = new BitmapImage(new Uri(System.IO.Path.Combine(Environment.CurrentDirectory, "Resources/fast-logo.png")));
+        ImageSource windowIcon = new BitmapImage(new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources/fast-logo.png")));
 
         const string appName = "SDWAN Fast";
         const string appShortName = "FAST";
@@ -34,6 +34,7 @@ namespace drarotix.app
         public string AppName => appName;
         public string AppShortName => appShortName;
         VPNMgr vpnMgr = null;
+        bool exiting = false;
         public VPNMgr VPNMgr
         {
             get
@@ -65,6 +66,7 @@ namespace drarotix.app
                 MessageBox.Show($"Webview2 is not installed \n {ex.Message}", "Not Support");
                 DepChecker.InstallWebview2Runtime();
                 Shutdown();
+                return;
             }
 
             userInfo.DeviceID = GetDeviceID();
@@ -92,7 +94,7 @@ namespace drarotix.app
                     VersionInfo vi;
                     if (ApiClient.NeedUpdate(out vi))
                     {
-                        if (MessageBox.Show("", "UPDATE AVAILABLE", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                        if (MessageBox.Show($"{vi.version}\n{vi.description}", "UPDATE AVAILABLE", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                         {
                             this.Dispatcher.Invoke(() =>
                             {
@@ -232,6 +234,8 @@ namespace drarotix.app
 
         private void TotalExit()
         {
+            if (exiting) return;
+            exiting = true;
             CleanUp();
             RemoveTray();
             Environment.Exit(0);

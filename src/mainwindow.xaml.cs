@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,7 +38,7 @@ namespace drarotix.app
             this.app = application;
             this.profile = new VpnProfile();
             this.ruleObj = new SetRuleObj();
-            this.inject = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, "assets/inject.js"));
+            this.inject = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets/inject.js"));
 
             this.LoadCredential();
 
@@ -73,7 +74,7 @@ namespace drarotix.app
 
         private void WebView_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            if (!this.webView.Source.ToString().StartsWith("https://cor.local"))
+            if (!this.webView.Source.ToString().StartsWith("https://cor.local/"))
             {
                 this.webView.ExecuteScriptAsync(this.inject);
             }
@@ -106,6 +107,12 @@ namespace drarotix.app
             if (raw != null && raw.ContainsKey("action"))
             {
                 string action = raw["action"].ToString();
+
+                // pages outside cor.local only get the injected way back home
+                if (action != "gohome" && !e.Source.StartsWith("https://cor.local/"))
+                {
+                    return;
+                }
 
                 switch (action)
                 {
@@ -178,7 +185,7 @@ namespace drarotix.app
         {
             // Manual Disable default context menu.
             this.webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
-            this.webView.CoreWebView2.SetVirtualHostNameToFolderMapping("cor.local", System.IO.Path.Combine(Environment.CurrentDirectory, "assets"),
+            this.webView.CoreWebView2.SetVirtualHostNameToFolderMapping("cor.local", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets"),
                 CoreWebView2HostResourceAccessKind.Allow);
         }
 
@@ -215,7 +222,7 @@ namespace drarotix.app
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
-            return Encoding.UTF8.GetBytes(serializer.Serialize(cred));
+            return ProtectedData.Protect(Encoding.UTF8.GetBytes(serializer.Serialize(cred)), null, DataProtectionScope.CurrentUser);
         }
 
         private CorCredential BinaryToCred(byte[] data)
@@ -223,6 +230,12 @@ namespace drarotix.app
             try
             {
                 var serializer = new JavaScriptSerializer();
+
+                try
+                {
+                    data = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
+                }
+                catch (CryptographicException) { } // saved before it was protected
 
                 return serializer.Deserialize<CorCredential>(Encoding.UTF8.GetString(data));
             }
@@ -303,6 +316,9 @@ namespace drarotix.app
                         }
                     }
                     catch (Exception ex)
+                    {
+                    }
+                    finally
                     {
                         regKey.Close();
                         baseKey.Close();
@@ -403,6 +419,7 @@ namespace drarotix.app
                     {
                         this.app.VPNMgr.Disconnect();
                         this.connecting = false;
+                        this.Dispatcher.InvokeAsync(() => this.UpdateViewStatus(false));
                         break;
                     }
 
