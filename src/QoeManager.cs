@@ -152,7 +152,7 @@ namespace drarotix.app
                 mainThread.Start();
             }
 
-            if(mainThread.ThreadState == ThreadState.Running)
+            if(mainThread.IsAlive)
             {
                 return;
             }
@@ -194,8 +194,8 @@ namespace drarotix.app
                         return;
                     try
                     {
-                        QoeItems.Clear();
-                        dpiData.Clear();
+                        QoeItems = new Dictionary<string, QoeItem>();
+                        dpiData = new Dictionary<string, QoeApplicationData>();
                         vpnGateway = "";
                         mainThread.Abort();
                         mainThread = null;
@@ -223,16 +223,16 @@ namespace drarotix.app
         {
             System.Net.IPAddress ip = null;
 
-            return System.Net.IPAddress.TryParse(str, out ip);
+            return System.Net.IPAddress.TryParse(str, out ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
         }
 
         private bool IPinCIDR(System.Net.IPAddress ip)
         {
             foreach (var cidr in dpiData.Keys)
             {
-                System.Net.IPNetwork network = System.Net.IPNetwork.Parse(cidr);
                 try
                 {
+                    System.Net.IPNetwork network = System.Net.IPNetwork.Parse(cidr);
                     if (network.Contains(ip))
                     {
                         QoeApplicationData app = dpiData[cidr];
@@ -330,7 +330,7 @@ namespace drarotix.app
                         drop_sum++;
                     }
                 }
-                re.latency = latency_sum / items.Count;
+                re.latency = (drop_sum < items.Count) ? latency_sum / (items.Count - drop_sum) : 0.0f;
                 re.jitter = jitter_sum / items.Count;
                 re.packet_loss = (float)drop_sum / (float)items.Count * 100.0f;
 

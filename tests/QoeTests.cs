@@ -63,8 +63,9 @@ namespace drarotix.app.Tests
 
     public class QoeTests : IClassFixture<FakeWebApi>
     {
+        // app-1's first CIDR is malformed: QoeManager must pass over it and still match the second
         private const string ConfigReply = "{\"code\":\"200\",\"message\":\"ok\",\"data\":{\"node_id\":\"node-1\",\"endpoint_ip\":\"127.0.0.1\"," +
-            "\"app_list\":[{\"application_id\":\"app-1\",\"application_name\":\"App\",\"cidr_list\":[\"127.0.0.2/32\"]}]}}";
+            "\"app_list\":[{\"application_id\":\"app-1\",\"application_name\":\"App\",\"cidr_list\":[\"10.0.0.0/33\",\"127.0.0.2/32\"]}]}}";
         private readonly FakeWebApi api;
 
         public QoeTests(FakeWebApi api)
