@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 
 using SoftEtherApi;
@@ -120,13 +121,13 @@ namespace drarotix.app
 
         private void StopThread()
         {
-            if (mainThread != null && mainThread.ThreadState == System.Threading.ThreadState.Running)
+            if (mainThread != null && mainThread.IsAlive)
             {
                 mainThread.Abort();
                 mainThread.Join();
             }
 
-            if (commandThread != null && commandThread.ThreadState == System.Threading.ThreadState.Running)
+            if (commandThread != null && commandThread.IsAlive)
             {
                 commandThread.Abort();
                 commandThread.Join();
@@ -142,12 +143,16 @@ namespace drarotix.app
                 if (commandQueue == null) return;
                 while (commandQueue.Count > 0)
                 {
-                    Task task = commandQueue.Dequeue();
+                    commandQueue.TryDequeue(out Task task);
 
                     if (task != null)
                     {
                         new Thread(task.RunSynchronously).Start();
-                        task.Wait();
+                        try
+                        {
+                            task.Wait();
+                        }
+                        catch (AggregateException) { }
                     }
                 }
                 Thread.Sleep(50);
@@ -185,8 +190,8 @@ namespace drarotix.app
                             retry = 0;
                         }
                         status = VPNConnectionStatus.Connected;
-                        stat.Upload = (connectionStatus.TotalSendSize - stat.Sent) * 8;
-                        stat.Download = (connectionStatus.TotalRecvSize - stat.Recv) * 8;
+                        stat.Upload = (connectionStatus.TotalSendSize - Math.Min(stat.Sent, connectionStatus.TotalSendSize)) * 8;
+                        stat.Download = (connectionStatus.TotalRecvSize - Math.Min(stat.Recv, connectionStatus.TotalRecvSize)) * 8;
                         stat.Sent = connectionStatus.TotalSendSize;
                         stat.Recv = connectionStatus.TotalRecvSize;
 
@@ -247,7 +252,7 @@ namespace drarotix.app
             }));
         }
 
-        Queue<Task> commandQueue = new Queue<Task>();
+        ConcurrentQueue<Task> commandQueue = new ConcurrentQueue<Task>();
         System.Diagnostics.Stopwatch registerWatch = new System.Diagnostics.Stopwatch();
 
         public void SetRules(string msg)
@@ -327,7 +332,7 @@ namespace drarotix.app
         public void Dispose()
         {
             // Clear command queue
-            commandQueue.Clear();
+            while (commandQueue.TryDequeue(out _)) { }
 
             // Stop all thread
             StopThread();

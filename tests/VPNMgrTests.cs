@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CorService;
 using Microsoft.Win32;
@@ -130,6 +133,28 @@ namespace drarotix.app.Tests
             mgr.FlushRouters();
             WaitFor(() => !service.RoutesAdded);
             Assert.Equal(rules, service.Rules);
+        }
+
+        [Fact]
+        public void CommandsQueuedFromSeveralThreads_AllReachTheService()
+        {
+            var output = new StringWriter();
+            var writer = TextWriter.Synchronized(output);
+            var console = Console.Out;
+            Console.SetOut(writer);
+            try
+            {
+                var start = new ManualResetEventSlim();
+                var threads = Enumerable.Range(0, 8).Select(i => new Thread(() => { start.Wait(); for (int n = 0; n < 200; n++) mgr.AddRouters(); })).ToList();
+                threads.ForEach(t => t.Start());
+                start.Set();
+                threads.ForEach(t => t.Join());
+                WaitFor(() => { lock (writer) return Regex.Matches(output.ToString(), "^AddRouters", RegexOptions.Multiline).Count == 1600; });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
 
         [Fact]
