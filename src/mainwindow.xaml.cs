@@ -31,7 +31,7 @@ namespace drarotix.app
         private WebView2 webView;
         private bool connecting;
         private bool reconnect;
-        private VPNSTAT laststat;
+        private VPNViewStatus laststat;
 
         public MainWindow(App application)
         {
@@ -484,20 +484,20 @@ namespace drarotix.app
                     if (p)
                     {
                         this.webView.ExecuteScriptAsync($"window.$vpn.ondisconnected()");
-                        this.laststat = VPNSTAT.Disconnected;
+                        this.laststat = VPNViewStatus.Disconnected;
                     }
                     else
                     {
                         this.webView.ExecuteScriptAsync($"window.$vpn.ondisconnected(1)");
-                        this.laststat = VPNSTAT.Disconnected;
+                        this.laststat = VPNViewStatus.Disconnected;
                     }
                 }
                 else
                 {
-                    if (this.laststat != VPNSTAT.Connecting)
+                    if (this.laststat != VPNViewStatus.Connecting)
                     {
                         this.webView.ExecuteScriptAsync($"window.$vpn.onconnecting()");
-                        this.laststat = VPNSTAT.Connecting;
+                        this.laststat = VPNViewStatus.Connecting;
                     }
                 }
             }
@@ -505,7 +505,7 @@ namespace drarotix.app
             {
                 this.webView.ExecuteScriptAsync($"window.$vpn.onconnected()");
                 this.webView.ExecuteScriptAsync($"window.$vpn.stats({this.app.VPNMgr.Stat.Sent},{this.app.VPNMgr.Stat.Recv},{this.app.VPNMgr.Stat.Upload},{this.app.VPNMgr.Stat.Download})");
-                this.laststat = VPNSTAT.Connected;
+                this.laststat = VPNViewStatus.Connected;
             }
         }
         #endregion

@@ -1,96 +1,200 @@
 using System;
+using System.Net;
 using System.Runtime.InteropServices;
 
 namespace drarotix.app.Utils.Net
 {
     public static partial class GetAllConnections
     {
-        #region DLL import, structures and enumerations
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int dwOutBufLen, bool sort,
+            int ipVersion, TCP_TABLE_CLASS tblClass, uint reserved = 0);
 
-        /// <summary>
-        /// Enum of TCP_CONNECTION_STATE values
-        /// </summary>
-        public enum TCP_CONNECTION_STATE
-        {
-            /// <summary>
-            /// MIB_TCP_STATE_CLOSED
-            /// </summary>
-            Closed = 1,
-            /// <summary>
-            /// MIB_TCP_STATE_LISTEN
-            /// </summary>
-            Listen = 2,
-            /// <summary>
-            /// MIB_TCP_STATE_SYN_SENT
-            /// </summary>
-            Syn_Sent = 3,
-            /// <summary>
-            /// MIB_TCP_STATE_SYN_RCVD
-            /// </summary>
-            Syn_Rcvd = 4,
-            /// <summary>
-            /// MIB_TCP_STATE_ESTAB
-            /// </summary>
-            Established = 5,
-            /// <summary>
-            /// MIB_TCP_STATE_FIN_WAIT1
-            /// </summary>
-            Fin_Wait1 = 6,
-            /// <summary>
-            /// MIB_TCP_STATE_FIN_WAIT2
-            /// </summary>
-            Fin_Wait2 = 7,
-            /// <summary>
-            /// MIB_TCP_STATE_CLOSE_WAIT
-            /// </summary>
-            Close_Wait = 8,
-            /// <summary>
-            /// MIB_TCP_STATE_CLOSING
-            /// </summary>
-            Closing = 9,
-            /// <summary>
-            /// MIB_TCP_STATE_LAST_ACK
-            /// </summary>
-            Last_Ack = 10,
-            /// <summary>
-            /// MIB_TCP_STATE_TIME_WAIT
-            /// </summary>
-            Time_Wait = 11,
-            /// <summary>
-            /// MIB_TCP_STATE_DELETE_TCB
-            /// </summary>
-            Delete_TCB = 12
-        }
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern uint GetExtendedUdpTable(IntPtr pTcpTable, ref int dwOutBufLen, bool sort,
+            int ipVersion, UDP_TABLE_CLASS tblClass, uint reserved = 0);
 
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        public struct IPEndPoint
+        public static MIB_TCPROW_OWNER_PID[] GetAllTcpConnections()
         {
-            public uint addr;
-            public ulong Address
+            if (getAllTcpConnections_cached == null || getAllTcpConnections_cached_lastTime + new TimeSpan(0, 0, 1) < DateTime.Now)
             {
-                get { return addr; }
+                MIB_TCPROW_OWNER_PID[] tTable;
+                var AF_INET = 2; // IP_v4
+                var buffSize = 0;
+
+                // how much memory do we need?
+                var ret = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, AF_INET, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+                var buffTable = Marshal.AllocHGlobal(buffSize);
+
+                try
+                {
+                    ret = GetExtendedTcpTable(buffTable, ref buffSize, true, AF_INET, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+                    if (ret != 0)
+                    {
+                        return new MIB_TCPROW_OWNER_PID[0];
+                    }
+
+                    var tab = (MIB_TCPTABLE_OWNER_PID)Marshal.PtrToStructure(buffTable, typeof(MIB_TCPTABLE_OWNER_PID));
+                    var rowPtr = (IntPtr)((long)buffTable + Marshal.SizeOf(tab.dwNumEntries));
+                    tTable = new MIB_TCPROW_OWNER_PID[tab.dwNumEntries];
+
+                    for (var i = 0; i < tab.dwNumEntries; i++)
+                    {
+                        var tcpRow = (MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_TCPROW_OWNER_PID));
+                        tTable[i] = tcpRow;
+                        rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(tcpRow));
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(buffTable);
+                }
+                getAllTcpConnections_cached = tTable;
+                getAllTcpConnections_cached_lastTime = DateTime.Now;
             }
-            public uint port;
+            return getAllTcpConnections_cached;
         }
-        #endregion
 
-        #region result structures
+        static DateTime getAllTcpConnections_cached_lastTime;
+        static MIB_TCPROW_OWNER_PID[] getAllTcpConnections_cached;
+
+
+        public static MIB_UDPROW_OWNER_PID[] GetAllUdpConnections()
+        {
+            if (getAllUdpConnections_cached == null || getAllUdpConnections_cached_lastTime + new TimeSpan(0, 0, 1) < DateTime.Now)
+            {
+                MIB_UDPROW_OWNER_PID[] tTable;
+                var AF_INET = 2; // IP_v4
+                var buffSize = 0;
+
+                // how much memory do we need?
+                GetExtendedUdpTable(IntPtr.Zero, ref buffSize, true, AF_INET, UDP_TABLE_CLASS.UDP_TABLE_OWNER_MODULE);
+                var buffTable = Marshal.AllocHGlobal(buffSize);
+
+                try
+                {
+                    var ret = GetExtendedUdpTable(buffTable, ref buffSize, true, AF_INET, UDP_TABLE_CLASS.UDP_TABLE_OWNER_PID);
+                    if (ret != 0)
+                    {
+                        return new MIB_UDPROW_OWNER_PID[0];
+                    }
+
+                    var tab = (MIB_UDPTABLE_OWNER_PID)Marshal.PtrToStructure(buffTable, typeof(MIB_UDPTABLE_OWNER_PID));
+                    var rowPtr = (IntPtr)((long)buffTable + Marshal.SizeOf(tab.dwNumEntries));
+                    tTable = new MIB_UDPROW_OWNER_PID[tab.dwNumEntries];
+
+                    for (var i = 0; i < tab.dwNumEntries; i++)
+                    {
+                        var tcpRow = (MIB_UDPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_UDPROW_OWNER_PID));
+                        tTable[i] = tcpRow;
+                        rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(tcpRow));
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(buffTable);
+                }
+                getAllUdpConnections_cached = tTable;
+                getAllUdpConnections_cached_lastTime = DateTime.Now;
+            }
+            return getAllUdpConnections_cached;
+        }
+
+        static DateTime getAllUdpConnections_cached_lastTime;
+        static MIB_UDPROW_OWNER_PID[] getAllUdpConnections_cached;
+
+        enum TCP_TABLE_CLASS
+        {
+            TCP_TABLE_BASIC_LISTENER,
+            TCP_TABLE_BASIC_CONNECTIONS,
+            TCP_TABLE_BASIC_ALL,
+            TCP_TABLE_OWNER_PID_LISTENER,
+            TCP_TABLE_OWNER_PID_CONNECTIONS,
+            TCP_TABLE_OWNER_PID_ALL,
+            TCP_TABLE_OWNER_MODULE_LISTENER,
+            TCP_TABLE_OWNER_MODULE_CONNECTIONS,
+            TCP_TABLE_OWNER_MODULE_ALL
+        }
+
+        enum UDP_TABLE_CLASS
+        {
+            UDP_TABLE_BASIC,
+            UDP_TABLE_OWNER_PID,
+            UDP_TABLE_OWNER_MODULE
+        }
 
         [StructLayout(LayoutKind.Sequential)]
-        public struct MIB_TCPROW
+        public struct MIB_TCPTABLE_OWNER_PID
         {
-            TCP_CONNECTION_STATE state;
-            public IPEndPoint localEndPoint;
-            public IPEndPoint remoteEndPoint;
+            public uint dwNumEntries;
+            MIB_TCPROW_OWNER_PID table;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public struct MIB_UDPROW
+        public struct MIB_TCPROW_OWNER_PID
         {
-            public IPEndPoint localEndPoint;
+            public uint state;
+            uint localAddr;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+            byte[] localPort;
+            uint remoteAddr;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+            byte[] remotePort;
+            uint owningPid;
+
+            public uint PID
+            {
+                get { return owningPid; }
+            }
+
+            public IPAddress LocalAddress
+            {
+                get { return new IPAddress(localAddr); }
+            }
+            public ushort LocalPort
+            {
+                get { return BitConverter.ToUInt16(new byte[2] { localPort[1], localPort[0] }, 0); }
+            }
+
+            public IPAddress RemoteAddress
+            {
+                get { return new IPAddress(remoteAddr); }
+            }
+            public ushort RemotePort
+            {
+                get { return BitConverter.ToUInt16(new byte[2] { remotePort[1], remotePort[0] }, 0); }
+            }
         }
 
-        #endregion
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MIB_UDPTABLE_OWNER_PID
+        {
+            public uint dwNumEntries;
+            MIB_UDPROW_OWNER_PID table;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MIB_UDPROW_OWNER_PID
+        {
+            uint localAddr;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+            byte[] localPort;
+            uint owningPid;
+
+            public uint PID
+            {
+                get { return owningPid; }
+            }
+
+            public IPAddress LocalAddress
+            {
+                get { return new IPAddress(localAddr); }
+            }
+            public ushort LocalPort
+            {
+                get { return BitConverter.ToUInt16(new byte[2] { localPort[1], localPort[0] }, 0); }
+            }
+        }
     }
-
 }

@@ -1,6 +1,6 @@
 namespace drarotix.app
 {
-    public enum VPNSTAT
+    public enum VPNViewStatus
     {
         Disconnected,
         Connected,
