@@ -42,9 +42,9 @@ namespace drarotix.app
             {
                 wc.Encoding = Encoding.UTF8;
                 string url = string.Format("{0}/vpn/checkversion?device_type=windows", BaseURL);
-                var BURL = wc.DownloadString(url);
+                var response = wc.DownloadString(url);
                 var json_serializer = new JavaScriptSerializer();
-                VersionResp result = json_serializer.Deserialize<VersionResp>(BURL);
+                VersionResp result = json_serializer.Deserialize<VersionResp>(response);
                 if (result.error_no == 200) {
                     try
                     {

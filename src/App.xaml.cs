@@ -57,7 +57,7 @@ namespace drarotix.app
 
             try
             {
-                /// Get WebView2 Virsion String
+                /// Get WebView2 Version String
                 /// Done for check if WebView2 is able to be use.
                 var availableVer = CoreWebView2Environment.GetAvailableBrowserVersionString();
             }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace drarotix.app
 {
-    public class QoeSamle
+    public class QoeSample
     {
         public int ID;
         public long Latency;
@@ -23,7 +23,7 @@ namespace drarotix.app
         public float DropRateAvg = 0.0f;
         public float Jitter = 0.0f;
 
-        public Queue<QoeSamle> Items = new Queue<QoeSamle>(128);
+        public Queue<QoeSample> Items = new Queue<QoeSample>(128);
 
         public int LastID;
 

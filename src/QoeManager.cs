@@ -290,7 +290,7 @@ namespace drarotix.app
             public float latency;
         }
 
-        private BasicQoeData getBasicQueData(QoeItem qoe)
+        private BasicQoeData getBasicQoeData(QoeItem qoe)
         {
             BasicQoeData re = new BasicQoeData();
 
@@ -308,16 +308,16 @@ namespace drarotix.app
                     // jitter
                     if (i > 0)
                     {
-                        var bit = items[i - 1];
+                        var previous = items[i - 1];
 
-                        if(bit.Latency > it.Latency && bit.Latency > 0 && it.Latency>0)
+                        if(previous.Latency > it.Latency && previous.Latency > 0 && it.Latency>0)
                         {
-                            d = bit.Latency - it.Latency;
+                            d = previous.Latency - it.Latency;
                         }
 
-                        if (bit.Latency < it.Latency && bit.Latency > 0 && it.Latency > 0)
+                        if (previous.Latency < it.Latency && previous.Latency > 0 && it.Latency > 0)
                         {
-                            d = it.Latency - bit.Latency;
+                            d = it.Latency - previous.Latency;
                         }
 
                     }
@@ -359,7 +359,7 @@ namespace drarotix.app
 
             if(QoeItems.ContainsKey("GATEWAY"))
             {
-                var g = getBasicQueData(QoeItems["GATEWAY"]);
+                var g = getBasicQoeData(QoeItems["GATEWAY"]);
                 gwStat.jitter = g.jitter;
                 gwStat.packet_loss = g.packet_loss;
                 gwStat.latency = g.latency;
@@ -372,7 +372,7 @@ namespace drarotix.app
             {
                 if(de.Key != "GATEWAY")
                 {
-                    var appStat = getBasicQueData(de.Value);
+                    var appStat = getBasicQoeData(de.Value);
 
                     ApplicationStat aps = new ApplicationStat();
                     aps.jitter = appStat.jitter;
@@ -477,7 +477,7 @@ namespace drarotix.app
                     if (isIPV4(item.IP))
                     {
                         var pr = ping.Send(item.IP, item.Timeout);
-                        QoeSamle sample = new QoeSamle();
+                        QoeSample sample = new QoeSample();
                         sample.ID = item.LastID + 1;
                         sample.Timestamp = currentTime;
                         if (pr.Status == IPStatus.Success)

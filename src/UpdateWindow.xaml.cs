@@ -39,7 +39,7 @@ namespace drarotix.app
 
         }
 
-        private void increseProgress(int value, bool reset = false)
+        private void increaseProgress(int value, bool reset = false)
         {
             this.Dispatcher.Invoke(() =>
             {
@@ -64,7 +64,7 @@ namespace drarotix.app
         private void performUpdate()
         {
             showButton(false);
-            increseProgress(0, true);
+            increaseProgress(0, true);
 
             insertText("Prepare Download Update Package", true);
 
@@ -138,10 +138,10 @@ namespace drarotix.app
             {
                 insertText("Update file download completed.", false);
                 insertText("Extracting Package.", false);
-                increseProgress(20, false);
+                increaseProgress(20, false);
                 Thread.Sleep(1000);
                 insertText("Validating Package.", false);
-                increseProgress(30, false);
+                increaseProgress(30, false);
                 setButton(false);
             }
 

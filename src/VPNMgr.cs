@@ -35,7 +35,7 @@ namespace drarotix.app
         private Thread mainThread = null;
         private Thread commandThread = null;
 
-        public delegate void StatusChange(object sender, VPNConnectionStatus stauts);
+        public delegate void StatusChange(object sender, VPNConnectionStatus status);
         public StatusChange OnConnected = null;
         public StatusChange OnDisconnected = null;
         bool adminConnect = false;

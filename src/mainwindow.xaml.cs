@@ -429,7 +429,7 @@ namespace drarotix.app
                         this.app.VPNMgr.AddRouters();
                         this.connecting = false;
 
-                        // set qoee to monitor vpn health after vpn connectied
+                        // set qoe to monitor vpn health after vpn connected
                         QoeManager.Instance.Start(this.app.UserInfo, this.profile.host, this.profile.port,
                             this.profile.username.Split('@')[1]);
                         break;

@@ -11,7 +11,7 @@ namespace drarotix.app.Utils.Net
             int ipVersion, TCP_TABLE_CLASS tblClass, uint reserved = 0);
 
         [DllImport("iphlpapi.dll", SetLastError = true)]
-        private static extern uint GetExtendedUdpTable(IntPtr pTcpTable, ref int dwOutBufLen, bool sort,
+        private static extern uint GetExtendedUdpTable(IntPtr pUdpTable, ref int dwOutBufLen, bool sort,
             int ipVersion, UDP_TABLE_CLASS tblClass, uint reserved = 0);
 
         public static MIB_TCPROW_OWNER_PID[] GetAllTcpConnections()
@@ -85,9 +85,9 @@ namespace drarotix.app.Utils.Net
 
                     for (var i = 0; i < tab.dwNumEntries; i++)
                     {
-                        var tcpRow = (MIB_UDPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_UDPROW_OWNER_PID));
-                        tTable[i] = tcpRow;
-                        rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(tcpRow));
+                        var udpRow = (MIB_UDPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_UDPROW_OWNER_PID));
+                        tTable[i] = udpRow;
+                        rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(udpRow));
                     }
                 }
                 finally
