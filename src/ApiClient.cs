@@ -146,7 +146,7 @@ namespace drarotix.app
                 string sendData = serializer.Serialize(req);
                 try
                 {
-                    string result = wc.UploadString(DockAPI + "/dock/network/user_qoes", sendData);
+                    wc.UploadString(DockAPI + "/dock/network/user_qoes", sendData);
                 }
                 catch (Exception)
                 {

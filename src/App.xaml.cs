@@ -59,7 +59,7 @@ namespace drarotix.app
             {
                 /// Get WebView2 Version String
                 /// Done for check if WebView2 is able to be use.
-                var availableVer = CoreWebView2Environment.GetAvailableBrowserVersionString();
+                CoreWebView2Environment.GetAvailableBrowserVersionString();
             }
             catch (WebView2RuntimeNotFoundException ex)
             {

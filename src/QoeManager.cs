@@ -267,8 +267,8 @@ namespace drarotix.app
             {
                 if(item.LocalAddress.Address != 0 &&
                     item.RemoteAddress.Address != 0 && 
-                    item.RemoteAddress.Address != 16777343 &&
-                    item.state != 2)
+                    item.RemoteAddress.Address != System.Net.IPAddress.Loopback.Address &&
+                    item.state != (uint)GetAllConnections.TCP_CONNECTION_STATE.Listen)
                 {
                     IPinCIDR(item.RemoteAddress);
                 }
@@ -276,7 +276,7 @@ namespace drarotix.app
 
             foreach (var item in udp)
             {
-                if(item.LocalAddress.Address != 0&&item.LocalAddress.Address!=16777343)
+                if(item.LocalAddress.Address != 0&&item.LocalAddress.Address!=System.Net.IPAddress.Loopback.Address)
                 {
                     IPinCIDR(item.LocalAddress);
                 }
@@ -332,7 +332,7 @@ namespace drarotix.app
                 }
                 re.latency = (drop_sum < items.Count) ? latency_sum / (items.Count - drop_sum) : 0.0f;
                 re.jitter = jitter_sum / items.Count;
-                re.packet_loss = (float)drop_sum / (float)items.Count * 100.0f;
+                re.packet_loss = (float)drop_sum / items.Count * 100.0f;
 
                 re.jitter = (re.jitter < 0.0f) ? 0.0f : re.jitter;
 
@@ -398,9 +398,7 @@ namespace drarotix.app
             reportStatData.user_to_application_list = appStats;
             reportStatData.user_to_device = gwStat;
 
-            string session = current_userInfo.Session;
-
-            ApiClient.PostQoeReport(reportStatData, session);
+            ApiClient.PostQoeReport(reportStatData, current_userInfo.Session);
 
             foreach(var key in qoeToRemove)
             {

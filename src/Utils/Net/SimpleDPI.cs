@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 namespace drarotix.app.Utils.Net
 {
@@ -14,7 +15,7 @@ namespace drarotix.app.Utils.Net
             {
                 if (t.LocalAddress.Address == 0) continue;
                 if (t.RemoteAddress.Address == 0) continue;
-                if (t.RemoteAddress.Address == 16777343) continue;
+                if (t.RemoteAddress.Address == IPAddress.Loopback.Address) continue;
 
                 var la = $"{t.LocalAddress}:{t.LocalPort}";
                 var ra = $"{t.RemoteAddress}:{t.RemotePort}";
@@ -26,7 +27,7 @@ namespace drarotix.app.Utils.Net
             {
                 if (t.LocalAddress.Address == 0) continue;
 
-                if (t.LocalAddress.Address == 16777343) continue;
+                if (t.LocalAddress.Address == IPAddress.Loopback.Address) continue;
 
                 var la = $"{t.LocalAddress}:{t.LocalPort}";
                 var row = string.Format("{0, -7}{1, -23}{2, -23}{3, -16}{4}", "UDP", la, "-", "-", t.PID);
